@@ -187,8 +187,7 @@ namespace RDPBitmapCacheParser {
 
 
 			foreach(var file in files) {
-				// The match is case-sensitive, so ".BMC" files are skipped.
-				if(extensions.Contains(file.Extension)) {
+				if(extensions.Contains(file.Extension.ToLowerInvariant())) {
 					bmc_bin_files.Add(file.Name);
 				}
 			}
