@@ -77,8 +77,7 @@ namespace RDPBitmapCacheParser.Tests {
 				Assert.Equal(Color.FromArgb(255, 255, 0, 0), sheet.GetPixel(32, 63));
 				Assert.Equal(Color.FromArgb(255, 200, 100, 0), sheet.GetPixel(32, 1));
 			}
-			string bpp24 = Path.Combine(output, "BCACHE23.BMC.png");
-			Assert.Equal(Color.FromArgb(255, 30, 20, 10), Pixel(bpp24, 96, 32));
+			Assert.Equal(Color.FromArgb(255, 30, 20, 10), Pixel(Path.Combine(output, "BCACHE23.BMC.png"), 96, 32));
 			using (var indexed = new Bitmap(1, 1, PixelFormat.Format8bppIndexed)) {
 				Assert.Equal(indexed.Palette.Entries[3].ToArgb(), Pixel(Path.Combine(output, "bcache2.bmc.png"), 32, 32).ToArgb());
 			}
