@@ -205,6 +205,9 @@ namespace RDPBitmapCacheParser {
 				Console.WriteLine("Loaded {0}, loaded {1} tiles.", i, bmc_file.Tiles.Count);
 				string output_file = Path.Combine(output_folder, i + ".png");
 				Save(output_file, bmc_file);
+				foreach(var tile in bmc_file.Tiles) {
+					tile.Bitmap.Dispose();
+				}
 				Console.WriteLine("Saved the result png file to {0}", output_file);
 			}
 		}
