@@ -98,7 +98,7 @@ namespace RDPBitmapCacheParser {
 			// bytes after the 20-byte header.
 			int no_bytes = width * height * (bpp / 8);
 
-			_bitmap = new Bitmap(width, height, PF(bpp));
+			_bitmap = new Bitmap(width, height, GetPixelFormat(bpp));
 
 			BitmapData bd = _bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, _bitmap.PixelFormat);
 			byte* pPixel = (byte*)bd.Scan0;
@@ -122,7 +122,7 @@ namespace RDPBitmapCacheParser {
 			_bitmap.RotateFlip(RotateFlipType.Rotate180FlipX);
 		}
 
-		private PixelFormat PF(int bpp) {
+		private PixelFormat GetPixelFormat(int bpp) {
 			switch (bpp) {
 				// An 8-bit indexed bitmap uses its default palette, because no palette is read
 				// from the file.
