@@ -52,9 +52,9 @@ namespace RDPBitmapCacheParser {
 					}
 
 					var tile   = new BMCTile(bpp, stream);
-					var md5    = BitConverter.ToString(tile.RawHeader);
+					var header_hex = BitConverter.ToString(tile.RawHeader);
 
-					hashes.Add(md5);
+					hashes.Add(header_hex);
 					tiles.Add(tile);
 				}
 			}
