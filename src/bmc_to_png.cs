@@ -199,11 +199,11 @@ namespace RDPBitmapCacheParser {
 
 			Console.WriteLine("Found {0} bin/bmc files.", bmc_bin_files.Count);
 
-			foreach(var i in bmc_bin_files) {
-				string file_name = Path.Combine(cache_folder, i);
+			foreach(var bmc_bin_file in bmc_bin_files) {
+				string file_name = Path.Combine(cache_folder, bmc_bin_file);
 				BMCFile bmc_file = BMCFile.ReadFromFile(BMCFile.GetProbableBpp(file_name), file_name);
-				Console.WriteLine("Loaded {0}, loaded {1} tiles.", i, bmc_file.Tiles.Count);
-				string output_file = Path.Combine(output_folder, i + ".png");
+				Console.WriteLine("Loaded {0}, loaded {1} tiles.", bmc_bin_file, bmc_file.Tiles.Count);
+				string output_file = Path.Combine(output_folder, bmc_bin_file + ".png");
 				Save(output_file, bmc_file);
 				foreach(var tile in bmc_file.Tiles) {
 					tile.Bitmap.Dispose();
